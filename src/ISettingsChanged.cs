@@ -1,0 +1,9 @@
+using System;
+
+namespace SmartKeyboardWedge
+{
+    public interface ISettingsChanged
+    {
+        Action SettingsChanged { get; set; }
+    }
+}
