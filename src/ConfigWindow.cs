@@ -160,6 +160,8 @@ namespace SmartKeyboardWedge
 
         private void OnLoad(object sender, EventArgs e)
         {
+            // Mono raises Load again when ShowInTaskbar recreates the handle.
+            this.Load -= OnLoad;
             ShowInTaskbar = false;
             // Hiding inside Load would be undone when the form is shown right after it. HideOnLoad
             // defers the hide by 25 ms so it lands after the form is visible.
@@ -269,7 +271,7 @@ namespace SmartKeyboardWedge
         // Check whether there is an autostart entry in the registry
         public static bool IsAutostartEnabled()
         {
-            RegistryKey rk = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", false);
+            RegistryKey rk = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
             // The entry counts only when it is present, and its path is then compared with this
             // executable.
             var rk_value = rk.GetValue(Application.ProductName);

@@ -1,0 +1,1 @@
+// cyvavel.deviceList.js

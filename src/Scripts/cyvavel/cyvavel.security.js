@@ -1,0 +1,1 @@
+// cyvavel.security.js

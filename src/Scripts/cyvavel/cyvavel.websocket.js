@@ -1,0 +1,1 @@
+// cyvavel.websocket.js
