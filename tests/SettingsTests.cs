@@ -34,7 +34,7 @@ namespace SmartKeyboardWedge.Tests
                 Wedge.WebView(window).PostWebMessage("saveSetting" + separator + "computerName" + separator + "\"Front desk\"");
                 Wedge.WebView(window).PostWebMessage("saveSetting" + separator + "simulateKeys" + separator + "\"{ENTER}\\\\u0022\\\\u005c\\\\u000a\"");
                 Wedge.WebView(window).PostWebMessage("saveSetting" + separator + "quickInsert" + separator + "true");
-                window.Dispose();
+                window.Hide();
 
                 var json = JObject.Parse(InitSettingsArgument(Wedge.Start()));
                 Assert.Equal("Front desk", (string)json["computerName"]);
