@@ -95,6 +95,9 @@ namespace SmartKeyboardWedge
                 }
             }
 
+            // Set before the handle exists: set in OnLoad it recreates the handle, which under Mono
+            // leaves the first window on screen and raises Load a second time.
+            ShowInTaskbar = false;
             this.Load += OnLoad;
             this.Deactivate += HideOnDeactivate;
             this.FormClosing += OnClosing;
@@ -160,9 +163,6 @@ namespace SmartKeyboardWedge
 
         private void OnLoad(object sender, EventArgs e)
         {
-            // Mono raises Load again when ShowInTaskbar recreates the handle.
-            this.Load -= OnLoad;
-            ShowInTaskbar = false;
             // Hiding inside Load would be undone when the form is shown right after it. HideOnLoad
             // defers the hide by 25 ms so it lands after the form is visible.
             HideOnLoad();

@@ -73,7 +73,7 @@ namespace SmartKeyboardWedge
 
         private void ToggleConfig(object sender, EventArgs e)
         {
-            if ((sender == notifyIcon) && ((e as MouseEventArgs).Button != MouseButtons.Left))
+            if ((sender == notifyIcon) && (e is MouseEventArgs m) && (m.Button != MouseButtons.Left))
             {
                 return;
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -31,6 +32,20 @@ namespace SmartKeyboardWedge.Tests
                 Assert.Contains("initSettings", Wedge.WebView(window).Html);
                 Properties.Settings.Default.Reload();
                 Assert.True(Properties.Settings.Default.isEnabled);
+            });
+        }
+
+        [Fact]
+        public void ConfigWindowGoesToTheTrayCorner()
+        {
+            Wedge.OnUiThread(() =>
+            {
+                var window = Wedge.Start();
+                window.Location = Point.Empty;
+                window.UpdateLocation();
+                // The tray stand-in stands at the bottom right of the X screen.
+                var workingArea = Screen.GetWorkingArea(new Point(Screen.PrimaryScreen.Bounds.Right - 1, Screen.PrimaryScreen.Bounds.Bottom - 1));
+                Assert.Equal(new Point(workingArea.Right - window.Width, workingArea.Bottom - window.Height), window.Location);
             });
         }
 
