@@ -33,6 +33,7 @@ namespace SmartKeyboardWedge.Tests
             Wedge.OnUiThread(() =>
             {
                 Wedge.Pump(() => box.Focused);
+                Wedge.Pump(() => false, 300);
                 body(window, box);
                 window.Hide();
             });
