@@ -145,7 +145,7 @@ namespace SmartKeyboardWedge
             {
                 // Only the home view is loaded while enabled, so the call is skipped for the
                 // disabled page.
-                webView.ExecuteScriptAsync("closeSocket");
+                webView.ExecuteScriptAsync("closeSocket();");
             }
             CancelDeactivate.Dispose();
         }
