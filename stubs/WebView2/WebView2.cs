@@ -2,6 +2,7 @@
 // needs the Edge WebView2 runtime, a Windows renderer that is not on these machines. This one has
 // only the members that ConfigWindow uses: it keeps the page and the scripts sent to it, and
 // PostWebMessage delivers a message as the page's window.chrome.webview.postMessage would.
+// With WEBVIEW2_PORT set it also serves the page to a browser (Browser.cs).
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -87,18 +88,32 @@ namespace Microsoft.Web.WebView2.WinForms
         {
             uiContext = SynchronizationContext.Current;
             CoreWebView2 = new CoreWebView2();
+            StartServer();
             return Task.FromResult(0);
         }
 
         public void NavigateToString(string htmlContent)
         {
-            Html = htmlContent;
-            uiContext.Post(_ => NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs()), null);
+            lock (Scripts)
+            {
+                Html = htmlContent;
+                page++;
+                firstScript = Scripts.Count;
+                Monitor.PulseAll(Scripts);
+            }
+            if (server == null)
+            {
+                uiContext.Post(_ => NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs()), null);
+            }
         }
 
         public Task<string> ExecuteScriptAsync(string javaScript)
         {
-            lock (Scripts) { Scripts.Add(javaScript); }
+            lock (Scripts)
+            {
+                Scripts.Add(javaScript);
+                Monitor.PulseAll(Scripts);
+            }
             return Task.FromResult("null");
         }
 
