@@ -122,11 +122,5 @@ namespace Microsoft.Web.WebView2.WinForms
         {
             uiContext.Send(_ => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(message)), null);
         }
-
-        /// <summary>Reports a navigation that the page starts, such as a click on a link.</summary>
-        public void StartNavigation(string uri)
-        {
-            uiContext.Send(_ => NavigationStarting?.Invoke(this, new CoreWebView2NavigationStartingEventArgs(uri)), null);
-        }
     }
 }
