@@ -178,6 +178,7 @@ namespace SmartKeyboardWedge
         private async void HideOnDeactivate(object sender, EventArgs e)
         {
             // A deactivation hides the window only if nothing cancels within 150 ms.
+            CancelDeactivate.Dispose();
             CancelDeactivate = new CancellationTokenSource();
             await Task.Delay(150).ConfigureAwait(true);
             if (!CancelDeactivate.IsCancellationRequested)
@@ -251,20 +252,21 @@ namespace SmartKeyboardWedge
         {
             // Opened writable because this method adds or removes the value. IsAutostartEnabled
             // runs first and may rewrite the stored path.
-            RegistryKey rk = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
-
-            if (!IsAutostartEnabled())
+            using (RegistryKey rk = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true))
             {
-                rk.SetValue(Application.ProductName, Application.ExecutablePath);
-                AutostartEnabledNotify(this, new EventArgs());
-                UpdateAutostartCheckbox(true);
-            }
-            else
-            {
-                // Passing false means no exception is thrown when the value is already gone.
-                rk.DeleteValue(Application.ProductName, false);
-                AutostartDisabledNotify(this, new EventArgs());
-                UpdateAutostartCheckbox(false);
+                if (!IsAutostartEnabled())
+                {
+                    rk.SetValue(Application.ProductName, Application.ExecutablePath);
+                    AutostartEnabledNotify(this, new EventArgs());
+                    UpdateAutostartCheckbox(true);
+                }
+                else
+                {
+                    // Passing false means no exception is thrown when the value is already gone.
+                    rk.DeleteValue(Application.ProductName, false);
+                    AutostartDisabledNotify(this, new EventArgs());
+                    UpdateAutostartCheckbox(false);
+                }
             }
         }
 
@@ -475,8 +477,10 @@ namespace SmartKeyboardWedge
         private void WebView_HandleExternalLinks(object sender, CoreWebView2NavigationStartingEventArgs e)
         {
             if (e.Uri.StartsWith("https://", StringComparison.OrdinalIgnoreCase)
-                || e.Uri.StartsWith("mailto://", StringComparison.OrdinalIgnoreCase))
+                || e.Uri.StartsWith("mailto:", StringComparison.OrdinalIgnoreCase))
             {
+                // Cancelled so the web view stays on the app page while the link opens outside.
+                e.Cancel = true;
                 System.Diagnostics.Process.Start(e.Uri);
             }
         }
@@ -689,23 +693,24 @@ namespace SmartKeyboardWedge
                 {
                     try
                     {
-                        // Skips the seven characters "{DELAY " and the closing brace. "{DELAY
-                        // 500}" has length 11, so Substring(7, 3) yields "500", a sleep of 500 ms.
-                        int delay = Int32.Parse(part.Substring(7, part.Length - 8), NumberStyles.Integer | NumberStyles.AllowThousands, new CultureInfo("en-US"));
+                        // Skips the six characters "{DELAY" and the closing brace. "{DELAY 500}"
+                        // has length 11, so Substring(6, 4) yields " 500", a sleep of 500 ms; the
+                        // spaces that the regex allows are leading white space to int.Parse.
+                        int delay = Int32.Parse(part.Substring(6, part.Length - 7), NumberStyles.Integer | NumberStyles.AllowThousands, new CultureInfo("en-US"));
                         currentTask.Wait();
                         // The delay is queued like the text, so it holds back only the parts after
-                        // it.
-                        currentTask = currentTask.ContinueWith(previousTask =>
+                        // it. The window is checked here, on the UI thread, before the feedback.
+                        if (!NotifyIfVisible(false))
                         {
-                            if (!NotifyIfVisible(false))
+                            currentTask = currentTask.ContinueWith(previousTask =>
                             {
                                 Thread.Sleep(delay);
-                            }
-                            else
-                            {
-                                gotFocusError = true;
-                            }
-                        }, TaskScheduler.Default);
+                            }, TaskScheduler.Default);
+                        }
+                        else
+                        {
+                            gotFocusError = true;
+                        }
                     }
                     catch
                     {

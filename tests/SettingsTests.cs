@@ -62,6 +62,18 @@ namespace SmartKeyboardWedge.Tests
         }
 
         [Fact]
+        public void ExternalLinkKeepsThePageInTheWebView()
+        {
+            Wedge.OnUiThread(() =>
+            {
+                var window = Wedge.Start();
+                // Under Mono the link cannot be handed to a browser, and Process.Start throws.
+                Record.Exception(() => Wedge.WebView(window).Navigate("https://vendor.example/"));
+                Assert.DoesNotContain(Wedge.Scripts(window), s => s.StartsWith("location.href"));
+            });
+        }
+
+        [Fact]
         public void FirstStartGetsTheMachineName()
         {
             Wedge.OnUiThread(() =>

@@ -1,7 +1,7 @@
 // Part of the WebView2 stand-in: with WEBVIEW2_PORT set, the page is served on
 // http://127.0.0.1:PORT/ to a real browser. A script in front of the page defines
 // window.chrome.webview.postMessage, runs the scripts of ExecuteScriptAsync in order, reports the
-// page's load and clicks on https:// and mailto:// links, and reloads after NavigateToString.
+// page's load and clicks on https:// and mailto: links, and reloads after NavigateToString.
 using System;
 using System.IO;
 using System.Net;
@@ -44,7 +44,7 @@ namespace Microsoft.Web.WebView2.WinForms
     window.addEventListener('load', function () { send('/loaded', ''); poll(); });
     document.addEventListener('click', function (e) {
         var link = e.target.closest && e.target.closest('a[href]');
-        if (link && /^(https|mailto):\/\//i.test(link.getAttribute('href'))) {
+        if (link && /^(https:\/\/|mailto:)/i.test(link.getAttribute('href'))) {
             e.preventDefault();
             send('/navigate', link.getAttribute('href'));
         }
@@ -99,7 +99,7 @@ namespace Microsoft.Web.WebView2.WinForms
                     uiContext.Post(_ => NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs()), null);
                     break;
                 case "/navigate":
-                    uiContext.Post(_ => NavigationStarting?.Invoke(this, new CoreWebView2NavigationStartingEventArgs(body)), null);
+                    uiContext.Post(_ => Navigate(body), null);
                     break;
                 default:
                     context.Response.StatusCode = 404;

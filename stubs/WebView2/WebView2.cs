@@ -52,6 +52,8 @@ namespace Microsoft.Web.WebView2.Core
         public CoreWebView2NavigationStartingEventArgs(string uri) { Uri = uri; }
 
         public string Uri { get; }
+
+        public bool Cancel { get; set; }
     }
 
     public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
@@ -115,6 +117,20 @@ namespace Microsoft.Web.WebView2.WinForms
                 Monitor.PulseAll(Scripts);
             }
             return Task.FromResult("null");
+        }
+
+        /// <summary>
+        /// Raises NavigationStarting for a link that the page follows, on the UI thread, and
+        /// leads the page there unless a handler cancels it.
+        /// </summary>
+        public void Navigate(string uri)
+        {
+            var args = new CoreWebView2NavigationStartingEventArgs(uri);
+            try { NavigationStarting?.Invoke(this, args); }
+            finally
+            {
+                if (!args.Cancel) { ExecuteScriptAsync("location.href = " + Newtonsoft.Json.JsonConvert.ToString(uri) + ";"); }
+            }
         }
 
         /// <summary>Delivers a message from the page, on the UI thread.</summary>
