@@ -629,7 +629,9 @@ namespace SmartKeyboardWedge
                             currentTask.Wait();
                             currentTask = currentTask.ContinueWith(previousTask =>
                             {
-                                SendKeys.SendWait(data);
+                                // Keys that are not valid SendKeys syntax are dropped, so that the
+                                // task does not fault and the next Wait does not throw.
+                                try { SendKeys.SendWait(data); } catch (ArgumentException) { }
                             }, TaskScheduler.Default);
                         }
                     }
@@ -751,7 +753,9 @@ namespace SmartKeyboardWedge
                             currentTask.Wait();
                             currentTask = currentTask.ContinueWith(previousTask =>
                             {
-                                SendKeys.SendWait(partEscaped);
+                                // Keys that are not valid SendKeys syntax are dropped, so that the
+                                // task does not fault and the next Wait does not throw.
+                                try { SendKeys.SendWait(partEscaped); } catch (ArgumentException) { }
                             }, TaskScheduler.Default);
                         }
                     }

@@ -104,6 +104,10 @@ namespace SmartKeyboardWedge.Tests
             {
                 Post(window, "simulateKeys", "ab{ENTER}c");
                 Assert.Equal("ab\nc", Typed(box, "ab\nc"));
+                // A mistyped key name is dropped, and what comes after it is still typed.
+                Post(window, "simulateKeys", "{ENTR}");
+                Post(window, "simulateKeys", "d");
+                Assert.Equal("ab\ncd", Typed(box, "ab\ncd"));
             });
         }
 
