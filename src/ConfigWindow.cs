@@ -110,10 +110,9 @@ namespace SmartKeyboardWedge
 
         private async void InitWebViewAsync()
         {
-            CoreWebView2EnvironmentOptions options;
             // The arguments are additional browser arguments, language, target browser version and
             // single sign-on. The language is set on the next line from the current culture.
-            options = new CoreWebView2EnvironmentOptions(null, null, null, false);
+            var options = new CoreWebView2EnvironmentOptions(null, null, null, false);
             options.Language = CultureInfo.CurrentCulture.Name;
 
             // ConfigureAwait(true) keeps the continuation on the UI thread, which the webView
@@ -455,7 +454,7 @@ namespace SmartKeyboardWedge
 
             webView.ExecuteScriptAsync("setLocale(\"" + CultureInfo.CurrentCulture.Name + "\");");
             // IsAutostartEnabled may rewrite the registry entry as a side effect here.
-            webView.ExecuteScriptAsync("setAutostart(" + (ConfigWindow.IsAutostartEnabled()).ToString().ToLower() + ")");
+            webView.ExecuteScriptAsync("setAutostart(" + ConfigWindow.IsAutostartEnabled().ToString().ToLower() + ")");
         }
 
         /// <summary>
@@ -470,7 +469,7 @@ namespace SmartKeyboardWedge
             return unescapedString
                 .Replace("\"", "\\\"").Replace("\\\\\"", "\\\\\\\"")
                 .Replace("\\\\r", "\\\\\\\\r").Replace("\\\\n", "\\\\\\\\n")
-                .Replace("[t_BACKSLASH]", "\\\\\\\\\\\\\\\\").Replace("[t_QUOTE]", "\\\\\\\\\\\\\\\""); ;
+                .Replace("[t_BACKSLASH]", "\\\\\\\\\\\\\\\\").Replace("[t_QUOTE]", "\\\\\\\\\\\\\\\"");
         }
 
         // Open external links in browser.
